@@ -64,7 +64,7 @@ namespace TelriNia.PowerAttachmentUtility
                 var end = DateTime.Now;
                 var endUTC = end.ToUniversalTime();
 
-                string totalMinutes = endUTC.Subtract(startUTC).TotalMinutes.ToString().Substring(0, 4);
+                string totalMinutes = endUTC.Subtract(startUTC).TotalMinutes.ToString("0.00");
 
                 Console.WriteLine("Processed Emails in " + totalMinutes + " minutes");
 
@@ -76,7 +76,7 @@ namespace TelriNia.PowerAttachmentUtility
 
                 end = DateTime.Now;
                 endUTC = end.ToUniversalTime();
-                totalMinutes = endUTC.Subtract(startUTC).TotalMinutes.ToString().Substring(0, 4);
+                totalMinutes = endUTC.Subtract(startUTC).TotalMinutes.ToString("0.00");
 
                 Console.WriteLine("Processed Notes in " + totalMinutes + " minutes");
                 Logging(" ======= End of processing emails and notes ======= ", true, true);
