@@ -44,6 +44,7 @@ namespace CrmServer
 
         private static object Value(JsonElement value)
         {
+            if (value.ValueKind == JsonValueKind.Null) return null;
             if (value.ValueKind == JsonValueKind.Number) return value.GetInt32();
             if (value.ValueKind == JsonValueKind.String) return value.GetString();
             if (value.TryGetProperty("Value", out var option)) return new OptionSetValue(option.GetInt32());
@@ -70,6 +71,11 @@ namespace CrmServer
                 catch (Exception) { return; }
                 using (var response = context.Response)
                 {
+                    // One request a connection: the listener drops some kept-alive connections.
+                    response.KeepAlive = false;
+                    var body = new MemoryStream();
+                    context.Request.InputStream.CopyTo(body);
+                    body.Position = 0;
                     var credentials = CrmWire.ReadCredentials(context.Request.Headers["Authorization"]);
                     if (credentials[0] == null || !users.TryGetValue(credentials[0], out var password) || password != credentials[1])
                     {
@@ -79,7 +85,7 @@ namespace CrmServer
                     object answer;
                     try
                     {
-                        answer = Execute((OrganizationRequest)CrmWire.Read(context.Request.InputStream));
+                        answer = Execute((OrganizationRequest)CrmWire.Read(body));
                     }
                     catch (Exception e)
                     {
