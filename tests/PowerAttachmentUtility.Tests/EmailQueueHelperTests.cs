@@ -15,6 +15,9 @@ namespace PowerAttachmentUtility.Tests
 
         private static Entity Email(Guid id) => new Entity("email", id) { ["regardingobjectid"] = new EntityReference("account", Guid.NewGuid()) };
 
+        private static void AddQueueRecord(TestOrganization org, Guid id, int status) =>
+            org.Add(EmailQueue, id, new Dictionary<string, object> { ["popat_statusreason"] = new { Value = status } });
+
         private static Entity Queued(TestOrganization org, Guid id) => org.Records(EmailQueue).Single(r => r.Id == id);
 
         private static void AssertQueue(Entity queued, int status, string message, int max, int total)
@@ -52,7 +55,7 @@ namespace PowerAttachmentUtility.Tests
             var existing = Guid.NewGuid();
             using (var org = new TestOrganization())
             {
-                org.Add(EmailQueue, existing, new Dictionary<string, object> { ["popat_statusreason"] = new { Value = EmailQueueHelper.WAITING_PROCESS } });
+                AddQueueRecord(org, existing, EmailQueueHelper.WAITING_PROCESS);
                 org.Start();
                 var email = Email(Guid.NewGuid());
 
@@ -94,7 +97,7 @@ namespace PowerAttachmentUtility.Tests
             var measured = Guid.NewGuid();
             using (var org = new TestOrganization())
             {
-                org.Add(EmailQueue, measured, new Dictionary<string, object> { ["popat_statusreason"] = new { Value = EmailQueueHelper.RETRY } });
+                AddQueueRecord(org, measured, EmailQueueHelper.RETRY);
                 var withFiles = org.Email("Contract", 3, "account", ("contract.pdf", 300), ("annex", 100), ("logo.png", 50));
                 org.Start();
                 var unqueued = Email(withFiles);
@@ -123,7 +126,7 @@ namespace PowerAttachmentUtility.Tests
             var record = Guid.NewGuid();
             using (var org = new TestOrganization())
             {
-                org.Add(EmailQueue, record, new Dictionary<string, object> { ["popat_statusreason"] = new { Value = EmailQueueHelper.WAITING_PROCESS } });
+                AddQueueRecord(org, record, EmailQueueHelper.WAITING_PROCESS);
                 org.Start();
 
                 Assert.True(EmailQueueHelper.UpdateProcessQueue(org.Service(), tracer, record, EmailQueueHelper.PROCESSED_EXCLUDED, "excluded"));
