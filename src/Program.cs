@@ -213,7 +213,7 @@ namespace TelriNia.PowerAttachmentUtility
 
                             string EmailID = item.Id.ToString();
                             string EmailSubject = item.GetAttributeValue<string>("subject");
-                            regardingObject = item.GetAttributeValue<EntityReference>("regardingobjectid");
+                            regardingObject = item.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference();
 
                             //Validating Entity for Exclude list
                             if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == 253040006)
@@ -370,7 +370,7 @@ namespace TelriNia.PowerAttachmentUtility
 
                             int FileSize = item.GetAttributeValue<int>("filesize");
 
-                            regardingObject = item.GetAttributeValue<EntityReference>("objectid");
+                            regardingObject = item.GetAttributeValue<EntityReference>("objectid") ?? new EntityReference();
 
                             //Validating Entity for Exclude list
                             if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == 253040006)
@@ -803,13 +803,13 @@ namespace TelriNia.PowerAttachmentUtility
                     foreach (Entity att_mime_item in ReceivedAttachments.Entities)
                     {
                         var FileSize = att_mime_item.GetAttributeValue<int>("filesize");
-                        var FileName = att_mime_item.GetAttributeValue<string>("filename");
+                        var FileName = att_mime_item.GetAttributeValue<string>("filename") ?? string.Empty;
                         filetype = string.Empty;
                         string AttachmentExtension = string.Empty;
 
                         if (FileName.Contains(".") && FileName.Length > 2)
                         {
-                            AttachmentExtension = Path.GetExtension(FileName).Substring(1);
+                            AttachmentExtension = Path.GetExtension(FileName).TrimStart('.');
                             FileExtensionList.Add(AttachmentExtension);
                         }
 
@@ -833,6 +833,7 @@ namespace TelriNia.PowerAttachmentUtility
             }
             catch (Exception)
             {
+                throw;
             }
 
             return new Tuple<int, int, List<string>>(MaxFileSize, TotalFilesSize, FileExtensionList);
@@ -872,7 +873,7 @@ namespace TelriNia.PowerAttachmentUtility
             {
                 if (!string.IsNullOrWhiteSpace(SupportedExtensions))
                 {
-                    bool flag = SupportedExtensions.Trim().ToLower().Contains(ATT_Ext.ToLower());
+                    bool flag = SupportedExtensions.Split(',').Any(ext => ext.Trim().Equals(ATT_Ext, StringComparison.OrdinalIgnoreCase));
                     if (string.IsNullOrEmpty(ATT_Ext))
                     {
                         flag = false;
@@ -908,7 +909,7 @@ namespace TelriNia.PowerAttachmentUtility
                 AttachmentExtension = AttachmentExtension.Substring(1);
                 if (!string.IsNullOrWhiteSpace(SupportedExtensions))
                 {
-                    flag = SupportedExtensions.Trim().ToLower().Contains(AttachmentExtension.ToLower());
+                    flag = SupportedExtensions.Split(',').Any(ext => ext.Trim().Equals(AttachmentExtension, StringComparison.OrdinalIgnoreCase));
                 }
             }
             if (!flag)

@@ -10,11 +10,13 @@ namespace CrmServer
 
     public static class FetchXml
     {
-        public static EntityCollection Run(string fetchXml, List<Entity> records)
+        public static EntityCollection Run(string fetchXml, List<Entity> records, ISet<string> entities)
         {
             var fetch = XElement.Parse(fetchXml);
             var main = fetch.Element("entity");
             var name = (string)main.Attribute("name");
+            if (!entities.Contains(name))
+                throw new InvalidOperationException("The entity with a name = '" + name + "' was not found in the MetadataCache.");
 
             // A row holds the main record under its entity name and each linked record under its alias (null where an outer link found none).
             var rows = records.Where(r => r.LogicalName == name).Select(r => new Dictionary<string, Entity> { [name] = r }).ToList();

@@ -102,7 +102,7 @@ namespace CrmServer
             switch (request)
             {
                 case RetrieveMultipleRequest retrieve:
-                    return new RetrieveMultipleResponse { ["EntityCollection"] = FetchXml.Run(((FetchExpression)retrieve.Query).Query, Records) };
+                    return new RetrieveMultipleResponse { ["EntityCollection"] = FetchXml.Run(((FetchExpression)retrieve.Query).Query, Records, entities) };
                 case CreateRequest create:
                     return new CreateResponse { ["id"] = Create(create.Target) };
                 case UpdateRequest update:

@@ -3,6 +3,7 @@ namespace PowerAttachmentUtility.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading;
     using Microsoft.Xrm.Sdk;
     using TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue;
     using Xunit;
@@ -44,6 +45,10 @@ namespace PowerAttachmentUtility.Tests
                 Assert.Equal(email.GetAttributeValue<EntityReference>("regardingobjectid").Id.ToString(), queued["popat_parentid"]);
                 Assert.Equal("account", queued["popat_parentlogicalname"]);
 
+                var unfiled = new Entity("email", Guid.NewGuid());
+                EmailQueueHelper.AddEmailToQueue(unfiled, org.Service(), tracer, "", 1, 1, EmailQueueHelper.RETRY);
+                Assert.Equal(EmailQueueHelper.RETRY, org.QueueRecord(EmailQueue, unfiled.Id).GetAttributeValue<OptionSetValue>("popat_statusreason").Value);
+
                 Assert.Equal("", EmailQueueHelper.AddEmailToQueue(email, lacking.Service(), tracer, "", 1, 1, EmailQueueHelper.RETRY));
                 Assert.Contains(tracer.Lines, l => l.StartsWith("AddEmailToQueue Error:"));
             }
@@ -73,7 +78,7 @@ namespace PowerAttachmentUtility.Tests
         }
 
         [Fact]
-        public void Seleucus_queues_an_email_as_processed_only_when_no_attachment_extension_is_supported()
+        public void Seleucus_queues_an_email_as_processed_only_when_no_attachment_extension_is_one_supported_in_any_case()
         {
             using (var org = new TestOrganization())
             {
@@ -83,8 +88,8 @@ namespace PowerAttachmentUtility.Tests
                 var mixed = Email(Guid.NewGuid());
                 var unsupported = Email(Guid.NewGuid());
 
-                Assert.Equal("", EmailQueueHelper.Seleucus(org.Service(), tracer, mixed, new List<ActivityAttachment> { File("exe"), File("pdf") }));
-                var id = EmailQueueHelper.Seleucus(org.Service(), tracer, unsupported, new List<ActivityAttachment> { File("exe"), File("msi") });
+                Assert.Equal("", EmailQueueHelper.Seleucus(org.Service(), tracer, mixed, new List<ActivityAttachment> { File("exe"), File("PDF") }));
+                var id = EmailQueueHelper.Seleucus(org.Service(), tracer, unsupported, new List<ActivityAttachment> { File("exe"), File("doc") });
 
                 Assert.Equal(id, Assert.Single(org.Records(EmailQueue)).Id.ToString());
                 AssertQueue(org.QueueRecord(EmailQueue, unsupported.Id), EmailQueueHelper.PROCESSED_NO_ATTACHMENT, "All attachments have unsupported extension", 0, 0);
@@ -92,21 +97,27 @@ namespace PowerAttachmentUtility.Tests
         }
 
         [Fact]
-        public void Chanakya_updates_the_queue_record_with_the_measured_sizes_or_adds_a_retry_record()
+        public void Chanakya_updates_the_queue_record_with_the_sizes_measured_on_its_thread_or_adds_a_retry_record()
         {
             var measured = Guid.NewGuid();
             using (var org = new TestOrganization())
+            using (var unreadable = new TestOrganization().Start("activitymimeattachment"))
             {
                 AddQueueRecord(org, measured, EmailQueueHelper.RETRY);
-                var withFiles = org.Email("Contract", 3, "account", ("contract.pdf", 300), ("annex", 100), ("logo.png", 50));
+                var withFiles = org.Email("Contract", 3, "account", ("contract.pdf", 300), ("annex", 60), ("scan.", 30), (null, 10), ("logo.png", 50));
+                var other = org.Email("Other", 3, "account", ("other.pdf", 999));
                 org.Start();
                 var unqueued = Email(withFiles);
 
                 var detail = EmailQueueHelper.GetAttachmentsDetailforEmail(org.Service(), tracer, withFiles.ToString());
+                var concurrent = new Thread(() => EmailQueueHelper.GetAttachmentsDetailforEmail(org.Service(), new Tracer(), other.ToString()));
+                concurrent.Start();
+                concurrent.Join();
 
                 Assert.Equal(300, detail.Item1);
                 Assert.Equal(450, detail.Item2);
-                Assert.Equal(new[] { "", "pdf", "png" }, detail.Item3.Select(a => a.Extension).OrderBy(e => e));
+                Assert.Equal(new[] { "", "", "", "pdf", "png" }, detail.Item3.Select(a => a.Extension).OrderBy(e => e));
+                Assert.ThrowsAny<Exception>(() => EmailQueueHelper.GetAttachmentsDetailforEmail(unreadable.Service(), tracer, withFiles.ToString()));
                 Assert.Equal(measured.ToString(), EmailQueueHelper.Chanakya(org.Service(), tracer, Email(measured), "account"));
                 AssertQueue(Queued(org, measured), EmailQueueHelper.WAITING_PROCESS, "", 300, 450);
                 Assert.Equal("account", Queued(org, measured)["popat_parentlogicalname"]);

@@ -41,7 +41,7 @@ namespace PowerAttachmentUtility.Tests
         public Guid Email(string subject, int statuscode, string regarding, params (string Name, int Size)[] files)
         {
             var id = Guid.NewGuid();
-            Add("email", id, new Dictionary<string, object> { ["subject"] = subject, ["attachmentcount"] = files.Length, ["statuscode"] = new { Value = statuscode }, ["regardingobjectid"] = Reference(regarding) });
+            Add("email", id, new Dictionary<string, object> { ["subject"] = subject, ["attachmentcount"] = files.Length, ["statuscode"] = new { Value = statuscode }, ["regardingobjectid"] = regarding == null ? null : Reference(regarding) });
             foreach (var file in files)
                 Add("activitymimeattachment", Guid.NewGuid(), new Dictionary<string, object> { ["filename"] = file.Name, ["filesize"] = file.Size, ["objectid"] = new { LogicalName = "email", Id = id } });
             return id;

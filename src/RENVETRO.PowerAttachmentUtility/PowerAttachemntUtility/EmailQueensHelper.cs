@@ -26,9 +26,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         public const int RETRY = 253040005;
         public const int PROCESSED_EXCLUDED = 253040006;
 
-        private static int EmailMinFileSize  = 0;
-        private static int EmailMaxFileSize = 0;
-        private static int EmailTotalFileSize = 0;
+        [ThreadStatic] private static int EmailMinFileSize  = 0;
+        [ThreadStatic] private static int EmailMaxFileSize = 0;
+        [ThreadStatic] private static int EmailTotalFileSize = 0;
         #endregion
         public static void ResetEmailFileSizes()
         {
@@ -77,7 +77,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
 
                 if (!string.IsNullOrWhiteSpace(arrSupportedExtensions))
                 {
-                    bool hydFound = arrSupportedExtensions.Trim().ToLower().Contains(ActualExtension);
+                    bool hydFound = arrSupportedExtensions.Split(',').Any(ext => ext.Trim().Equals(ActualExtension, StringComparison.OrdinalIgnoreCase));
                     var validation = " (Yes)";
 
                     if (string.IsNullOrEmpty(ActualExtension))
@@ -194,8 +194,8 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 queueEntity["popat_statusreason"] = new OptionSetValue(Status);
                 queueEntity["popat_maxfilesize"] = MaxFileSize;
                 queueEntity["popat_totalfilesize"] = TotalFileSize;
-                queueEntity["popat_parentid"] = email.GetAttributeValue<EntityReference>("regardingobjectid").Id.ToString();
-                queueEntity["popat_parentlogicalname"] = email.GetAttributeValue<EntityReference>("regardingobjectid").LogicalName;
+                queueEntity["popat_parentid"] = (email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference()).Id.ToString();
+                queueEntity["popat_parentlogicalname"] = (email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference()).LogicalName;
                 queueEntity["popat_errormessage"] = Message;
 
                 Guid firstResult = Guid.Empty;
@@ -421,7 +421,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
 
                         act.ActivityAttachmentId = EachAttEntity.Id;
                         act.ObjectId = EachAttEntity.GetAttributeValue<EntityReference>("objectid");
-                        act.FileName = EachAttEntity.GetAttributeValue<string>("filename");
+                        act.FileName = EachAttEntity.GetAttributeValue<string>("filename") ?? string.Empty;
                         act.FileSize = EachAttEntity.GetAttributeValue<int>("filesize");
                         EmailAttachments.Add(act);
 
@@ -430,7 +430,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                         if (act.FileName.Contains(".") && act.FileName.Length > 2)
                         {
                             fileExtension = Path.GetExtension(act.FileName);
-                            act.Extension = fileExtension.Substring(1);
+                            act.Extension = fileExtension.TrimStart('.');
 
                         }
                         else if (!act.FileName.Contains("."))
@@ -467,8 +467,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     attachments_result.Entities.Clear();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
+                throw;
             }
             EmailMinFileSize = minFileSize;
             EmailMaxFileSize = maxFileSize;
