@@ -209,16 +209,16 @@ namespace TelriNia.PowerAttachmentUtility
                         foreach (var item in ReceivedRecords)
                         {
                             string StatusName = string.Empty;
-                            int iStatus = 253040000; //Default Value for Email Queue, Waiting Process 
+                            int iStatus = EmailQueueHelper.WAITING_PROCESS; //Default Value for Email Queue, Waiting Process 
 
                             string EmailID = item.Id.ToString();
                             string EmailSubject = item.GetAttributeValue<string>("subject");
                             regardingObject = item.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference();
 
                             //Validating Entity for Exclude list
-                            if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == 253040006)
+                            if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == EmailQueueHelper.PROCESSED_EXCLUDED)
                             {
-                                iStatus = 253040006;
+                                iStatus = EmailQueueHelper.PROCESSED_EXCLUDED;
                                 StatusName = "[" + regardingObject.LogicalName + "] was excluded in the Settings";
                             }
 
@@ -228,9 +228,9 @@ namespace TelriNia.PowerAttachmentUtility
                             Tuple<int, int, List<string>> listEmailAttachment = GetAttachmentsDetailforEmail(service, EmailID);
 
                             //Validating File type from Supported Extnesions 
-                            if (CheckFileType(service, listEmailAttachment.Item3) == 253040001)
+                            if (CheckFileType(service, listEmailAttachment.Item3) == EmailQueueHelper.PROCESSED_NO_ATTACHMENT)
                             {
-                                iStatus = 253040001;
+                                iStatus = EmailQueueHelper.PROCESSED_NO_ATTACHMENT;
                                 StatusName = "Extension(s) are not supported";
                             }
 
@@ -353,7 +353,7 @@ namespace TelriNia.PowerAttachmentUtility
                         foreach (var item in ReceivedRecords)
                         {
                             string StatusName = string.Empty;
-                            int iStatus = 253040000; //Default Value for Notes Queue, Waiting Process 
+                            int iStatus = EmailQueueHelper.WAITING_PROCESS; //Default Value for Notes Queue, Waiting Process 
 
                             string NoteID = item.Id.ToString();
                             string NoteSubject = item.GetAttributeValue<string>("subject");
@@ -373,17 +373,17 @@ namespace TelriNia.PowerAttachmentUtility
                             regardingObject = item.GetAttributeValue<EntityReference>("objectid") ?? new EntityReference();
 
                             //Validating Entity for Exclude list
-                            if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == 253040006)
+                            if (CheckValidEntity(service, excludedEntityListPAT, regardingObject.LogicalName) == EmailQueueHelper.PROCESSED_EXCLUDED)
                             {
-                                iStatus = 253040006;
+                                iStatus = EmailQueueHelper.PROCESSED_EXCLUDED;
                                 StatusName = "[" + regardingObject.LogicalName + "] was excluded in the Settings";
                             }
 
                             
                             //Validating File type from Supported Extnesions 
-                            if (CheckFileTypeForNote(service, FileName) == 253040001)
+                            if (CheckFileTypeForNote(service, FileName) == EmailQueueHelper.PROCESSED_NO_ATTACHMENT)
                             {
-                                iStatus = 253040001;
+                                iStatus = EmailQueueHelper.PROCESSED_NO_ATTACHMENT;
                                 StatusName = "Extension is not supported";
                             }
 
@@ -857,7 +857,7 @@ namespace TelriNia.PowerAttachmentUtility
 
             if (!String.IsNullOrWhiteSpace(ParentEntity) && eeList.Contains(ParentEntity.Trim(), StringComparer.OrdinalIgnoreCase))
             {
-                status = 253040006;
+                status = EmailQueueHelper.PROCESSED_EXCLUDED;
             }
 
             return status;
@@ -886,7 +886,7 @@ namespace TelriNia.PowerAttachmentUtility
             }
             if (OCount == ExtList.Count)
             {
-                status = 253040001;
+                status = EmailQueueHelper.PROCESSED_NO_ATTACHMENT;
             }
             return status;
         }
@@ -914,7 +914,7 @@ namespace TelriNia.PowerAttachmentUtility
             }
             if (!flag)
             {
-                status = 253040001;
+                status = EmailQueueHelper.PROCESSED_NO_ATTACHMENT;
             }
             else
             {
@@ -939,13 +939,13 @@ namespace TelriNia.PowerAttachmentUtility
             string StatusName = string.Empty;
             switch (status)
             {
-                case 253040000:
+                case EmailQueueHelper.WAITING_PROCESS:
                     StatusName = "Waiting Process";
                     break;
-                case 253040001:
+                case EmailQueueHelper.PROCESSED_NO_ATTACHMENT:
                     StatusName = "Unsupported Extension(s)";
                     break;
-                case 253040006:
+                case EmailQueueHelper.PROCESSED_EXCLUDED:
                     StatusName = "Excluded Entity";
                     break;
             }
