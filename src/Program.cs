@@ -133,12 +133,12 @@ namespace TelriNia.PowerAttachmentUtility
 
             string xml = AddPagingDetail(fetchXml, pagingCookie, pageNumber, currentPage);
 
-            RetrieveMultipleRequest fetchRequest1 = new RetrieveMultipleRequest
+            RetrieveMultipleRequest fetchRequest = new RetrieveMultipleRequest
             {
                 Query = new FetchExpression(xml)
             };
 
-            EntityCollection ReceivedRecords = ((RetrieveMultipleResponse)service.Execute(fetchRequest1)).EntityCollection;
+            EntityCollection ReceivedRecords = ((RetrieveMultipleResponse)service.Execute(fetchRequest)).EntityCollection;
             list = list.Concat(ReceivedRecords.Entities).ToList();
 
             if (EmailPageCheck && list.Count >= parseResult)
@@ -222,7 +222,7 @@ namespace TelriNia.PowerAttachmentUtility
                                 StatusName = "[" + regardingObject.LogicalName + "] was excluded in the Settings";
                             }
 
-                            int IntAttferedEmailTotalAttachments = item.GetAttributeValue<int>("attachmentcount");
+                            int EmailAttachmentCount = item.GetAttributeValue<int>("attachmentcount");
 
                             //Retriveing Email Attachment details MaxFileSize, ToatalFilesize and File type list for each 
                             Tuple<int, int, List<string>> listEmailAttachment = GetAttachmentsDetailforEmail(service, EmailID);
@@ -234,7 +234,7 @@ namespace TelriNia.PowerAttachmentUtility
                                 StatusName = "Extension(s) are not supported";
                             }
 
-                            Console.WriteLine($"\t{num + 1}. {EmailSubject} ({regardingObject.LogicalName}) -> {IntAttferedEmailTotalAttachments}" +
+                            Console.WriteLine($"\t{num + 1}. {EmailSubject} ({regardingObject.LogicalName}) -> {EmailAttachmentCount}" +
                                 $"({string.Join(",", listEmailAttachment.Item3)}) -> {GetStatusName(iStatus)}");
 
                             //Create Entity Object for Email Process Queue
@@ -868,7 +868,7 @@ namespace TelriNia.PowerAttachmentUtility
         private static int CheckFileType(IOrganizationService service, List<string> ExtList)
         {
             int status = 0;
-            int OCount = 0;
+            int AttachmentsWithUnsupportedExt = 0;
             foreach (var ATT_Ext in ExtList)
             {
                 if (!string.IsNullOrWhiteSpace(SupportedExtensions))
@@ -880,11 +880,11 @@ namespace TelriNia.PowerAttachmentUtility
                     }
                     if (!flag)
                     {
-                        OCount++;
+                        AttachmentsWithUnsupportedExt++;
                     }
                 }
             }
-            if (OCount == ExtList.Count)
+            if (AttachmentsWithUnsupportedExt == ExtList.Count)
             {
                 status = EmailQueueHelper.PROCESSED_NO_ATTACHMENT;
             }

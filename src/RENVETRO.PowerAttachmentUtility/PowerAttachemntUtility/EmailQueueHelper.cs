@@ -73,24 +73,24 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             foreach (ActivityAttachment file_attachment in EmailAttachments)
             {
                 string ActualExtension = file_attachment.Extension;
-                string arrSupportedExtensions = EmailQueueHelper.GetSupportedExtensions(service);
+                string supportedExtensions = EmailQueueHelper.GetSupportedExtensions(service);
 
-                if (!string.IsNullOrWhiteSpace(arrSupportedExtensions))
+                if (!string.IsNullOrWhiteSpace(supportedExtensions))
                 {
-                    bool hydFound = arrSupportedExtensions.Split(',').Any(ext => ext.Trim().Equals(ActualExtension, StringComparison.OrdinalIgnoreCase));
+                    bool extensionFound = supportedExtensions.Split(',').Any(ext => ext.Trim().Equals(ActualExtension, StringComparison.OrdinalIgnoreCase));
                     var validation = " (Yes)";
 
                     if (string.IsNullOrEmpty(ActualExtension))
-                        hydFound = false;
+                        extensionFound = false;
 
-                    if (!hydFound)
+                    if (!extensionFound)
                     {
                         AttachmentsWithUnsupportedExt = AttachmentsWithUnsupportedExt + 1;
                         validation = " (No)";
                     }
                     if (DEBUGER)
                     {
-                        tracer.Trace(arrSupportedExtensions + " <-> " + ActualExtension + validation);
+                        tracer.Trace(supportedExtensions + " <-> " + ActualExtension + validation);
                     }
                 }
             }
