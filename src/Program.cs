@@ -269,7 +269,7 @@ namespace TelriNia.PowerAttachmentUtility
                                 {
                                     batchSize = (QueueData.Count - a);
                                 }
-                                   BulkCreate(QueueData.ToList().GetRange(a, batchSize), service, ref strb);
+                                   BulkCreate(QueueData.GetRange(a, batchSize), service, ref strb);
                             }
                         }
                         Logging($"Email - Inserting Email Completed, Total Processed Email : {Count}", true);
@@ -424,7 +424,7 @@ namespace TelriNia.PowerAttachmentUtility
                                     batchSize = (QueueData.Count - a);
                                 }
 
-                                BulkCreate(QueueData.ToList().GetRange(a, batchSize), service, ref strb);
+                                BulkCreate(QueueData.GetRange(a, batchSize), service, ref strb);
                             }
                         }
                         Logging($"Note - Inserting Notes Completed, Total Processed Notes : {Count}", true, true);
@@ -674,7 +674,6 @@ namespace TelriNia.PowerAttachmentUtility
                     Console.WriteLine();
                     Logging("Please wait verifying CRM connectivity ... ", true);
                     Logging("Start of Power Attachment Utility ", true, true);
-                    string StarTime = string.Format(" {0} {1}", DateTime.Now.ToLongTimeString(), DateTime.Now.ToLongDateString());
 
                     using (var svc = new OrganizationService(crmConnection))
                     {

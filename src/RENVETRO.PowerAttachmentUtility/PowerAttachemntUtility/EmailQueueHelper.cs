@@ -162,8 +162,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
         public static string ChanakyaReceived(IOrganizationService service, ITracingService tracer, Entity TheEntity, int MaxFileSize, int TotalFileSize)
         {
             tracer.Trace(string.Format("Max: {0}, Total: {1}", MaxFileSize, TotalFileSize));
-            string newEmailQueueId = string.Empty;
-            newEmailQueueId = EmailQueueHelper.AddEmailToQueue(TheEntity, service, tracer, string.Empty, MaxFileSize, TotalFileSize, WAITING_PROCESS);
+            string newEmailQueueId = EmailQueueHelper.AddEmailToQueue(TheEntity, service, tracer, string.Empty, MaxFileSize, TotalFileSize, WAITING_PROCESS);
             if (!string.IsNullOrEmpty(newEmailQueueId))
             {
                 if (DEBUGER) { tracer.Trace("[WAITING_PROCESS] - [" + newEmailQueueId + "]"); }
@@ -198,8 +197,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 queueEntity["popat_parentlogicalname"] = (email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference()).LogicalName;
                 queueEntity["popat_errormessage"] = Message;
 
-                Guid firstResult = Guid.Empty;
-                firstResult = service.Create(queueEntity);
+                Guid firstResult = service.Create(queueEntity);
                 if (firstResult != Guid.Empty)
                 {
                     NEW_ID = firstResult.ToString();
@@ -223,8 +221,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             string Ext = "";
             try
             {
-                string fetchXML = "";
-                fetchXML = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
+                string fetchXML = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'>
                             <entity name='" + CONFIG_ENTITY + @"'>
                             <attribute name='" + CONFIG_ID + @"' />
                             <attribute name='" + CONFIG_NAME + @"' />
@@ -241,7 +238,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     Ext = results.Entities[0].Attributes["popat_value"].ToString();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Ext = null;
             }
@@ -280,7 +277,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     if (!string.IsNullOrWhiteSpace(excludedValue))
                     {
                         string[] arrExcludeValues = excludedValue.Split(new char[] { ',' });
-                        lstExcludedEntities.AddRange(arrExcludeValues.ToList());
+                        lstExcludedEntities.AddRange(arrExcludeValues);
                     }
                 }
             }
@@ -321,7 +318,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                     if (!string.IsNullOrWhiteSpace(excludedValue))
                     {
                         string[] arrExcludeValues = excludedValue.Split(new char[] { ',' });
-                        lstExcludedEntities.AddRange(arrExcludeValues.ToList());
+                        lstExcludedEntities.AddRange(arrExcludeValues);
                     }
                 }
             }
@@ -478,9 +475,7 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
             if(DEBUGER) { 
                 tracer.Trace(EmailMinFileSize + " - "+ EmailMaxFileSize + " - " + EmailTotalFileSize);
             }
-            Tuple<int, int, List<ActivityAttachment>> result = new Tuple<int, int, List<ActivityAttachment>>(maxFileSize, totalFileSize, EmailAttachments);
-
-            return result;
+            return new Tuple<int, int, List<ActivityAttachment>>(maxFileSize, totalFileSize, EmailAttachments);
         }
 
     }
