@@ -314,7 +314,7 @@ namespace TelriNia.PowerAttachmentUtility
             try
             {
                 Logging("Note - Processing Notes... ", true, true);
-                Entity oPowerAttachmentEmailProcessQueue = null;
+                Entity oPowerAttachmentNoteProcessQueue = null;
                 List<Entity> QueueData = null;
                 var noteFetch = @"<fetch version='1.0' output-format='xml-platform' mapping='logical' no-lock='true' distinct='false'  >
                             <entity name='annotation'>
@@ -392,17 +392,17 @@ namespace TelriNia.PowerAttachmentUtility
 
 
                             //Create Entity Object for Notes Process Queue
-                            oPowerAttachmentEmailProcessQueue = new Entity("popat_powerattachmentprocessqueuenotes");
-                            oPowerAttachmentEmailProcessQueue["popat_name"] = item.Id.ToString();
-                            oPowerAttachmentEmailProcessQueue["popat_filesize"] = FileSize;
-                            oPowerAttachmentEmailProcessQueue["popat_filename"] = FileName;
-                            oPowerAttachmentEmailProcessQueue["popat_errormessage"] = StatusName;
-                            oPowerAttachmentEmailProcessQueue["popat_parentid"] = regardingObject.Id.ToString();
-                            oPowerAttachmentEmailProcessQueue["popat_mimetype"] = item.GetAttributeValue<string>("mimetype");
-                            oPowerAttachmentEmailProcessQueue["popat_parentlogicalname"] = regardingObject.LogicalName;
-                            oPowerAttachmentEmailProcessQueue["popat_statusreason"] = new OptionSetValue(iStatus);
+                            oPowerAttachmentNoteProcessQueue = new Entity("popat_powerattachmentprocessqueuenotes");
+                            oPowerAttachmentNoteProcessQueue["popat_name"] = item.Id.ToString();
+                            oPowerAttachmentNoteProcessQueue["popat_filesize"] = FileSize;
+                            oPowerAttachmentNoteProcessQueue["popat_filename"] = FileName;
+                            oPowerAttachmentNoteProcessQueue["popat_errormessage"] = StatusName;
+                            oPowerAttachmentNoteProcessQueue["popat_parentid"] = regardingObject.Id.ToString();
+                            oPowerAttachmentNoteProcessQueue["popat_mimetype"] = item.GetAttributeValue<string>("mimetype");
+                            oPowerAttachmentNoteProcessQueue["popat_parentlogicalname"] = regardingObject.LogicalName;
+                            oPowerAttachmentNoteProcessQueue["popat_statusreason"] = new OptionSetValue(iStatus);
 
-                            QueueData.Add(oPowerAttachmentEmailProcessQueue);
+                            QueueData.Add(oPowerAttachmentNoteProcessQueue);
                             num++;
                         }
 
