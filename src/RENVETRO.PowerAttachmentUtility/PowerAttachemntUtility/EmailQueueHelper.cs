@@ -193,8 +193,9 @@ namespace TelriNia.Xrm.PowerPack.PowerAttachment.ProcessEmailQueue
                 queueEntity["popat_statusreason"] = new OptionSetValue(Status);
                 queueEntity["popat_maxfilesize"] = MaxFileSize;
                 queueEntity["popat_totalfilesize"] = TotalFileSize;
-                queueEntity["popat_parentid"] = (email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference()).Id.ToString();
-                queueEntity["popat_parentlogicalname"] = (email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference()).LogicalName;
+                EntityReference regardingObject = email.GetAttributeValue<EntityReference>("regardingobjectid") ?? new EntityReference();
+                queueEntity["popat_parentid"] = regardingObject.Id.ToString();
+                queueEntity["popat_parentlogicalname"] = regardingObject.LogicalName;
                 queueEntity["popat_errormessage"] = Message;
 
                 Guid firstResult = service.Create(queueEntity);
